@@ -42,7 +42,15 @@ def find(items, name):
 
 
 def disk(path):
-    return path.replace('\\', '/')
+    """A Windows path as this machine has it: backslashes read as slashes, and each name matched without case."""
+    path = path.replace('\\', '/')
+    if os.path.exists(path):
+        return path
+    found = '/'
+    for part in path.strip('/').split('/'):
+        names = os.listdir(found) if os.path.isdir(found) else []
+        found = os.path.join(found, next((n for n in names if n.lower() == part.lower()), part))
+    return found
 
 
 def data_root(name):
@@ -79,6 +87,7 @@ def lay_out():
         inst['config'] = {'show advanced options': [0, 0], 'xp_cmdshell': [0, 0]}
         inst['generation'] = 0
         base = os.path.relpath(data_root(name), root)
+        os.makedirs(os.path.join(data_root(name), 'DATA'))
         files.append(os.path.join(base, 'Template Data', 'master.mdf'))
         if inst.get('master', True):
             files.append(os.path.join(base, 'DATA', 'master.mdf'))
