@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -56,6 +57,11 @@ namespace invalidDBFixer.Tests
         public string Text(string label)
         {
             return Get<Control>(label).Text;
+        }
+
+        public string[] Items(string comboBox)
+        {
+            return Get<ComboBox>(comboBox).Items.Cast<string>().ToArray();
         }
 
         public string Report
