@@ -18,7 +18,6 @@ namespace invalidDBFixer
             box.SelectionColor = color;
             box.SelectionFont = new Font(box.Font.FontFamily, size);
             box.AppendText(text);
-            box.SelectionColor = box.ForeColor;
         }
     }
 }

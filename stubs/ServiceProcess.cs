@@ -44,7 +44,7 @@ namespace System.ServiceProcess
             {
                 if (DateTime.UtcNow >= end)
                 {
-                    throw new System.TimeoutException("Time out has expired and the operation has not been completed.");
+                    throw new TimeoutException("Time out has expired and the operation has not been completed.");
                 }
                 Thread.Sleep(250);
             }

@@ -201,8 +201,7 @@ def rows_tokens(column, rows):
 
 class Tds(socketserver.BaseRequestHandler):
     def setup(self):
-        self.inst_name = self.server.inst_name
-        self.inst = machine['instances'][self.inst_name]
+        self.inst = machine['instances'][self.server.inst_name]
         self.user, self.db, self.generation = None, 'master', None
 
     def read_message(self):
