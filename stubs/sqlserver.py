@@ -339,12 +339,12 @@ class Tds(socketserver.BaseRequestHandler):
         inst = self.inst
         if m(r'SELECT name from sys\.databases'):
             return 'name', list(SYSTEM_DBS) + list(inst['databases'])
-        if m(r'SELECT (state_desc|user_access_desc) from sys\.databases where name = @name'):
-            column = m(r'SELECT (\w+).*').group(1)
+        if r := m(r'SELECT (state_desc|user_access_desc) from sys\.databases where name = @name'):
+            column = r.group(1)
             db = self.database(params['@name'])
             return column, [db['state' if column.lower() == 'state_desc' else 'access']] if db else []
-        if m(r'use (\[.*\]|\w+)'):
-            name = m(r'use (\[.*\]|\w+)').group(1)
+        if r := m(r'use (\[.*\]|\w+)'):
+            name = r.group(1)
             name = name[1:-1].replace(']]', ']') if name.startswith('[') else name
             db = self.existing(name)
             if db['state'] != 'ONLINE' and not (db['state'] == 'EMERGENCY' and self.user.lower() == 'sa'):
@@ -357,8 +357,8 @@ class Tds(socketserver.BaseRequestHandler):
         if m(r'EXEC sp_attach_single_file_db @dbname = @name, @physname = @file'):
             mdf = params['@file']
             return self.attach(params['@name'], [mdf, mdf[:-len('.mdf')] + '_log.ldf'], new_log=True)
-        if m(r"sp_configure '([^']+)', (\d)"):
-            option, value = m(r"sp_configure '([^']+)', (\d)").groups()
+        if r := m(r"sp_configure '([^']+)', (\d)"):
+            option, value = r.groups()
             if option not in inst['config'] or (option != 'show advanced options' and
                                                 not inst['config']['show advanced options'][1]):
                 raise SqlError(15123, "The configuration option '%s' does not exist, or it may be an advanced "
@@ -375,8 +375,8 @@ class Tds(socketserver.BaseRequestHandler):
                                       "'xp_cmdshell' because this component is turned off as part of the security "
                                       "configuration for this server.")
             return 'output', [self.shell(params['@cmd'])]
-        if m(r'alter database (\w+) set (emergency|single_user|online|multi_user)'):
-            name, option = m(r'alter database (\w+) set (\w+)').groups()
+        if r := m(r'alter database (\w+) set (emergency|single_user|online|multi_user)'):
+            name, option = r.groups()
             db = self.existing(name, 5011, "User does not have permission to alter database '%s', the database does "
                                            "not exist, or the database is not in a state that allows access checks.")
             option = option.lower()
@@ -389,8 +389,8 @@ class Tds(socketserver.BaseRequestHandler):
             else:
                 db['access'] = option.upper()
             return None, None
-        if m(r'dbcc checkdb \((\w+),\s*repair_allow_data_loss\)'):
-            name = m(r'dbcc checkdb \((\w+).*').group(1)
+        if r := m(r'dbcc checkdb \((\w+),\s*repair_allow_data_loss\)'):
+            name = r.group(1)
             db = self.existing(name, 2520, "Could not find database '%s'. The database either does not exist, or was "
                                            "dropped before a statement tried to use it. Verify if the database exists "
                                            "by looking up in the sys.databases view.")
@@ -398,10 +398,9 @@ class Tds(socketserver.BaseRequestHandler):
                 raise SqlError(7919, 'Repair statement not processed. Database needs to be in single user mode.')
             db['damaged'] = False
             return None, None
-        guarded = m(r"IF\s+EXISTS \(SELECT \* FROM (master\.dbo\.syslogins|sys\.schemas|sys\.database_principals) "
-                    r"WHERE name = N'([^']*)'\)\s*(.*)")
-        if guarded:
-            view, name, statement = guarded.groups()
+        if r := m(r"IF\s+EXISTS \(SELECT \* FROM (master\.dbo\.syslogins|sys\.schemas|sys\.database_principals) "
+                  r"WHERE name = N'([^']*)'\)\s*(.*)"):
+            view, name, statement = r.groups()
             if view.lower().endswith('syslogins'):
                 exists = find(inst['logins'], name)
             elif view.lower() == 'sys.schemas':
@@ -409,42 +408,42 @@ class Tds(socketserver.BaseRequestHandler):
             else:
                 exists = find(self.current()['users'], name)
             return self.execute(statement.strip(), params) if exists else (None, None)
-        if m(r"EXEC master\.dbo\.sp_droplogin @loginame = N'([^']*)'"):
-            name = find(inst['logins'], m(r".*N'([^']*)'").group(1))
+        if r := m(r"EXEC master\.dbo\.sp_droplogin @loginame = N'([^']*)'"):
+            name = find(inst['logins'], r.group(1))
             if name is None:
-                raise SqlError(15007, "'%s' is not a valid login or you do not have permission." % sql.split("'")[1])
+                raise SqlError(15007, "'%s' is not a valid login or you do not have permission." % r.group(1))
             del inst['logins'][name]
             for db in inst['databases'].values():  # its users stay, orphaned
                 for user in db['users'].values():
                     if (user.get('login') or '').lower() == name.lower():
                         user['login'] = None
             return None, None
-        if m(r'drop schema (\w+)'):
-            name = m(r'drop schema (\w+)').group(1)
+        if r := m(r'drop schema (\w+)'):
+            name = r.group(1)
             owners = [u for u in self.current()['users'].values() if (u.get('schema') or '').lower() == name.lower()]
             if not owners:
                 raise SqlError(15151, "Cannot drop the schema '%s', because it does not exist or you do not have "
                                       "permission." % name)
             owners[0]['schema'] = None
             return None, None
-        if m(r'drop user (\w+)'):
+        if r := m(r'drop user (\w+)'):
             users = self.current()['users']
-            name = find(users, m(r'drop user (\w+)').group(1))
+            name = find(users, r.group(1))
             if name is None:
                 raise SqlError(15151, "Cannot drop the user '%s', because it does not exist or you do not have "
-                                      "permission." % sql.split()[-1])
+                                      "permission." % r.group(1))
             if users[name].get('schema'):
                 raise SqlError(15138, 'The database principal owns a schema in the database, and cannot be dropped.')
             del users[name]
             return None, None
-        if m(r"CREATE LOGIN (\w+) WITH PASSWORD=N'([^']*)', DEFAULT_DATABASE=(\w+),.*"):
-            name, password = m(r"CREATE LOGIN (\w+) WITH PASSWORD=N'([^']*)'.*").groups()
+        if r := m(r"CREATE LOGIN (\w+) WITH PASSWORD=N'([^']*)', DEFAULT_DATABASE=(\w+),.*"):
+            name, password = r.group(1, 2)
             if find(inst['logins'], name):
                 raise SqlError(15025, "The server principal '%s' already exists." % name)
             inst['logins'][name] = {'password': password, 'enabled': True}
             return None, None
-        if m(r'CREATE USER (\w+) FOR LOGIN (\w+) WITH DEFAULT_SCHEMA=(\w+)'):
-            name, login = m(r'CREATE USER (\w+) FOR LOGIN (\w+).*').groups()
+        if r := m(r'CREATE USER (\w+) FOR LOGIN (\w+) WITH DEFAULT_SCHEMA=(\w+)'):
+            name, login = r.group(1, 2)
             users = self.current()['users']
             if not find(inst['logins'], login):
                 raise SqlError(15007, "'%s' is not a valid login or you do not have permission." % login)
@@ -452,22 +451,22 @@ class Tds(socketserver.BaseRequestHandler):
                 raise SqlError(15023, "User, group, or role '%s' already exists in the current database." % name)
             users[name] = {'login': login, 'schema': None}
             return None, None
-        if m(r"EXEC sp_addrolemember '([^']+)', '([^']+)'"):
-            role, name = m(r"EXEC sp_addrolemember '([^']+)', '([^']+)'").groups()
+        if r := m(r"EXEC sp_addrolemember '([^']+)', '([^']+)'"):
+            role, name = r.groups()
             users = self.current()['users']
             if not find(users, name):
                 raise SqlError(15410, "User or role '%s' does not exist in this database." % name, 11)
             users[find(users, name)].setdefault('roles', []).append(role)
             return None, None
-        if m(r'ALTER LOGIN (\w+) Enable'):
-            name = find(inst['logins'], sql.split()[2])
+        if r := m(r'ALTER LOGIN (\w+) Enable'):
+            name = find(inst['logins'], r.group(1))
             if name is None:
                 raise SqlError(15151, "Cannot alter the login '%s', because it does not exist or you do not have "
-                                      "permission." % sql.split()[2])
+                                      "permission." % r.group(1))
             inst['logins'][name]['enabled'] = True
             return None, None
-        if m(r"execute sp_change_users_login 'update_one', '([^']+)', '([^']+)'"):
-            user, login = m(r".*'update_one', '([^']+)', '([^']+)'").groups()
+        if r := m(r"execute sp_change_users_login 'update_one', '([^']+)', '([^']+)'"):
+            user, login = r.groups()
             users = self.current()['users']
             if not find(users, user):
                 raise SqlError(15291, "Terminating this procedure. The User name '%s' is absent or invalid." % user, 11)
