@@ -29,6 +29,17 @@ namespace invalidDBFixer
             InitializeComponent();
         }
 
+        //the workers read and change the window's controls through these, on the thread that made them (the text box's)
+        private T OnForm<T>(Func<T> access)
+        {
+            return rtbOut.InvokeRequired ? (T)rtbOut.Invoke(access) : access();
+        }
+
+        private void OnForm(MethodInvoker access)
+        {
+            if (rtbOut.InvokeRequired) rtbOut.Invoke(access); else access();
+        }
+
         private void Form1_Load(object sender, EventArgs e)
         {
             //Please wait do stuff thread
@@ -59,8 +70,8 @@ namespace invalidDBFixer
 
         private void bgwSQLCheck_DoWork(object sender, DoWorkEventArgs e)
         {
-            Cursor = Cursors.WaitCursor;
-            progressBar1.MarqueeAnimationSpeed = 19;
+            OnForm(() => Cursor = Cursors.WaitCursor);
+            OnForm(() => progressBar1.MarqueeAnimationSpeed = 19);
             rtbOut.AppendText("Loading... Please wait.", Color.Black, 16);
             try
             {
@@ -80,14 +91,14 @@ namespace invalidDBFixer
 
                     foreach (var skValueName in sk.GetValueNames())
                     {
-                        ddInstances.Items.Add(skValueName);
+                        OnForm(() => ddInstances.Items.Add(skValueName));
                     }
                 }
-                rtbOut.Clear();
+                OnForm(rtbOut.Clear);
             }
             catch (Exception r)
             {
-                rtbOut.Clear();
+                OnForm(rtbOut.Clear);
                 if (!r.Message.Contains("Object reference not set to an instance of an object"))
                 {
                     rtbOut.AppendText("Error getting SQL from Windows Registry: " + r + "\r\n", Color.Red, 12);
@@ -95,17 +106,18 @@ namespace invalidDBFixer
             }
             if (ddInstances.Items.Count != 0)
             {
-                ddInstances.SelectedIndex = 0;
-                getInstanceService();
+                OnForm(() => ddInstances.SelectedIndex = 0);
+                OnForm(getInstanceService);
                 FindInstalledSOS();
-                getDatabases();
-                getDataStatus();
+                OnForm(getDatabases);
+                OnForm(getDataStatus);
             }
             else
             {
-                ddInstances.Items.Add("No SQL instances found");
-                ddInstances.SelectedIndex = 0;
-                ddDataBases.SelectedIndex = 0;
+                OnForm(() => ddInstances.Items.Add("No SQL instances found"));
+                OnForm(() => ddInstances.SelectedIndex = 0);
+                OnForm(() => ddDataBases.Items.Add("No databases found"));
+                OnForm(() => ddDataBases.SelectedIndex = 0);
             }
         }
 
@@ -409,6 +421,10 @@ namespace invalidDBFixer
                         rtbOut.AppendText("Error finding the registry key information: " + n + "\r\n", Color.Red, 12);
                     }
                 }
+                finally
+                {
+                    if (regKey != null) regKey.Close();
+                }
             }
             return "";
         }
@@ -417,7 +433,7 @@ namespace invalidDBFixer
             Boolean attach = true;
             for (int i = 0; i < ddInstances.Items.Count; i++)
             {
-                if (SOSDataInfo[i, 0, 0] == Convert.ToString(ddInstances.SelectedItem))
+                if (SOSDataInfo[i, 0, 0] == OnForm(() => Convert.ToString(ddInstances.SelectedItem)))
                 {
                     if (SOSDataInfo[i, 0, 0] == "SOSHOME80" || SOSDataInfo[i, 0, 0] == "SOSSCHOOL80")
                     {
@@ -446,16 +462,16 @@ namespace invalidDBFixer
             bool attach;
             for (int i = 0; i < ddInstances.Items.Count; i++)
             {
-                if (SOSDataInfo[i, 0, 0] == Convert.ToString(ddInstances.SelectedItem))
+                if (SOSDataInfo[i, 0, 0] == OnForm(() => Convert.ToString(ddInstances.SelectedItem)))
                 {
                     for (int j = 0; j < 4; j++)
                     {
-                        if (SOSDataInfo[i, j + 1, 0] == Convert.ToString(ddDataBases.SelectedItem))
+                        if (SOSDataInfo[i, j + 1, 0] == OnForm(() => Convert.ToString(ddDataBases.SelectedItem)))
                         {
                             attach = ReCreateUser(SOSDataInfo[i, j + 1, 0], SOSDataInfo[i, j + 1, 2], SOSDataInfo[i, j + 1, 3]);
                             if (attach ==true)
                             {
-                                labelUser.Text = "";
+                                OnForm(() => labelUser.Text = "");
                             }
                         }
                     }
@@ -732,9 +748,9 @@ namespace invalidDBFixer
         private bool callDeCompress()
         {
             rtbOut.AppendText("Please wait while the program is Normalizing files and Folders\r\n", Color.Black, 12);
-            String SelectedDB = Convert.ToString(ddDataBases.SelectedItem);
+            String SelectedDB = OnForm(() => Convert.ToString(ddDataBases.SelectedItem));
             DirectoryInfo di = new DirectoryInfo(SqlPath());
-            int ifound = ddInstances.SelectedIndex;
+            int ifound = OnForm(() => ddInstances.SelectedIndex);
             DeCompress(di);
             if (ddDataBases.Items.Count != 0 && password != "invalid")
             {
@@ -753,8 +769,8 @@ namespace invalidDBFixer
                             }
                     }
                     rtbOut.AppendText("Normalizing the files and folders worked\r\n", Color.LimeGreen, 12);
-                    labelComp.Text = "";
-                    labelRead.Text = "";
+                    OnForm(() => labelComp.Text = "");
+                    OnForm(() => labelRead.Text = "");
                 }
                 catch (Exception e)
                 {
@@ -782,7 +798,7 @@ namespace invalidDBFixer
                 rtbOut.AppendText(e + "\r\n", Color.Red, 12);
             }           
             //start the service we we just change the startup mode
-            if (labelServices.Text == "Stopped")
+            if (OnForm(() => labelServices.Text == "Stopped"))
             {
                 try
                 {
@@ -790,7 +806,7 @@ namespace invalidDBFixer
                     var timeout = TimeSpan.FromMilliseconds(30000);
                     service.Start();
                     service.WaitForStatus(ServiceControllerStatus.Running, timeout);
-                    labelServices.Text = "Running";
+                    OnForm(() => labelServices.Text = "Running");
                 }
                 catch (Exception Sqlmissing)
                 {
@@ -798,7 +814,7 @@ namespace invalidDBFixer
                     SQLregistry = false;
                 }
             }
-            else if (labelServices.Text == "Paused")
+            else if (OnForm(() => labelServices.Text == "Paused"))
             {
                 try
                 {
@@ -813,7 +829,7 @@ namespace invalidDBFixer
                     des_timeout = TimeSpan.FromMilliseconds(40000 - span);
                     service.Start();
                     service.WaitForStatus(ServiceControllerStatus.Running, des_timeout);
-                    labelServices.Text = "Running";
+                    OnForm(() => labelServices.Text = "Running");
                 }
                 catch (Exception Sqlmissing)
                 {
@@ -821,7 +837,7 @@ namespace invalidDBFixer
                     SQLregistry = false;
                 }
             }
-            else if (labelServices.Text == "Running")
+            else if (OnForm(() => labelServices.Text == "Running"))
             {
                 try
                 {
@@ -829,7 +845,7 @@ namespace invalidDBFixer
                     var timeout = TimeSpan.FromMilliseconds(30000);
                     service.Stop();
                     service.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
-                    labelServices.Text = "Stopped";
+                    OnForm(() => labelServices.Text = "Stopped");
                 }
                 catch (Exception Sqlmissing)
                 {
@@ -865,17 +881,23 @@ namespace invalidDBFixer
                     myCommand.ExecuteNonQuery();
                     myCommand = new SqlCommand("RECONFIGURE;", myConn);
                     myCommand.ExecuteNonQuery();
-                    myCommand = new SqlCommand("sp_configure 'xp_cmdshell', 1;", myConn);
-                    myCommand.ExecuteNonQuery();
-                    myCommand = new SqlCommand("RECONFIGURE;", myConn);
-                    myCommand.ExecuteNonQuery();
-                    myCommand = new SqlCommand("exec xp_cmdshell @cmd", myConn);
-                    myCommand.Parameters.AddWithValue("@cmd", "del \"" + path + "Data\\" + name + "_log.ldf\"");
-                    myCommand.ExecuteNonQuery();
-                    myCommand = new SqlCommand("sp_configure 'xp_cmdshell', 0;", myConn);
-                    myCommand.ExecuteNonQuery();
-                    myCommand = new SqlCommand("RECONFIGURE;", myConn);
-                    myCommand.ExecuteNonQuery();
+                    try
+                    {
+                        myCommand = new SqlCommand("sp_configure 'xp_cmdshell', 1;", myConn);
+                        myCommand.ExecuteNonQuery();
+                        myCommand = new SqlCommand("RECONFIGURE;", myConn);
+                        myCommand.ExecuteNonQuery();
+                        myCommand = new SqlCommand("exec xp_cmdshell @cmd", myConn);
+                        myCommand.Parameters.AddWithValue("@cmd", "del \"" + (path.Contains("School Edition Data") ? path : path + "Data\\") + name + "_log.ldf\"");
+                        myCommand.ExecuteNonQuery();
+                    }
+                    finally
+                    {
+                        myCommand = new SqlCommand("sp_configure 'xp_cmdshell', 0;", myConn);
+                        myCommand.ExecuteNonQuery();
+                        myCommand = new SqlCommand("RECONFIGURE;", myConn);
+                        myCommand.ExecuteNonQuery();
+                    }
                     try
                     {
                         if (path.Contains("School Edition Data"))
@@ -1031,7 +1053,7 @@ namespace invalidDBFixer
             {
                 foreach (string SKeyName in rootKey.GetSubKeyNames())
                 {
-                    if (SKeyName.StartsWith("MSSQL.") || SKeyName.StartsWith("MSSQL10_50."))
+                    if (SKeyName.StartsWith("MSSQL") && SKeyName.Contains("."))
                     {
                         RegistryKey SKey = rootKey.OpenSubKey(SKeyName ?? "");
                         try
@@ -1064,9 +1086,9 @@ namespace invalidDBFixer
             bool test;
             bool attach = true;
 
-            if (ddInstances.SelectedItem == "No SQL instances found")
+            if (OnForm(() => ddInstances.SelectedItem == "No SQL instances found"))
             {
-                rtbOut.AppendText(ddInstances.SelectedItem + " either database not installed or this is a client install\r\n", Color.Blue, 12);
+                rtbOut.AppendText(OnForm(() => ddInstances.SelectedItem) + " either database not installed or this is a client install\r\n", Color.Blue, 12);
                 return "0";
             }
             else
@@ -1074,45 +1096,45 @@ namespace invalidDBFixer
                 getPassword();
                 if (password == "invalid")
                 {
-                    rtbOut.AppendText(ddInstances.SelectedItem + " isn't support with this tool\r\n", Color.Blue, 12);
+                    rtbOut.AppendText(OnForm(() => ddInstances.SelectedItem) + " isn't support with this tool\r\n", Color.Blue, 12);
                     return "0";
                 }
             }
-            if (labelComp.Text != "" || labelRead.Text != "")
+            if (OnForm(() => labelComp.Text != "" || labelRead.Text != ""))
             {
 
-                if (labelServices.Text == "Running")
+                if (OnForm(() => labelServices.Text == "Running"))
                 {
                     test = SQLStart();
                 }
                 test = callDeCompress();
                 if (test == true)
                 {
-                    labelComp.Text = "";
-                    labelRead.Text = "";
+                    OnForm(() => labelComp.Text = "");
+                    OnForm(() => labelRead.Text = "");
                 }
             }
             //Checking for Compress before trying to start the SQL services
-            if (labelServices.Text != "Running" && labelServices.Text != "")
+            if (OnForm(() => labelServices.Text != "Running" && labelServices.Text != ""))
             {
                 try
                 {
-                    int ifound = ddInstances.SelectedIndex;
+                    int ifound = OnForm(() => ddInstances.SelectedIndex);
                     DirectoryInfo di;
                     for (int i = 1; i < 5; i++)
                     {
                         if (SOSDataInfo[ifound, i, 1] != null)
                         {
                             di = new DirectoryInfo(SOSDataInfo[ifound, i, 1]);
-                            ImCompressed(di);
-                            if (labelComp.Text != "" || labelRead.Text != "")
+                            OnForm(() => ImCompressed(di));
+                            if (OnForm(() => labelComp.Text != "" || labelRead.Text != ""))
                             {
                                 rtbOut.AppendText("Found files or folders to be normalized first for: " + SOSDataInfo[ifound, i, 0] + " Might take awhile\r\n", Color.Black, 12);
                                 var path = SOSDataInfo[ifound, i, 1].TrimEnd('\\');
                                 di = new DirectoryInfo(path);
                                 DeCompress(di);
-                                labelComp.Text = "";
-                                labelRead.Text = "";
+                                OnForm(() => labelComp.Text = "");
+                                OnForm(() => labelRead.Text = "");
                                 rtbOut.AppendText("Was able to normalize files or folders for: " + SOSDataInfo[ifound, i, 0] + "\r\n", Color.LimeGreen, 12);
                             }
                         }
@@ -1162,16 +1184,16 @@ namespace invalidDBFixer
                     attach = Testsa();
                 }
             }
-            else if (labelServices.Text == "")
+            else if (OnForm(() => labelServices.Text == ""))
             {
                 rtbOut.AppendText("No SQL instances or Databases found, Is this client install?\r\n", Color.Red, 16);
             }
             //if DB not found attach it and re-create user
-            else if (labelOnline.Text == "DATABASE NOT FOUND" && labelUserD.Text == "DATABASE NOT FOUND")
+            else if (OnForm(() => labelOnline.Text == "DATABASE NOT FOUND" && labelUserD.Text == "DATABASE NOT FOUND"))
             {
                 for (int i = 0; i < ddInstances.Items.Count; i++)
                 {
-                    if (SOSDataInfo[i, 0, 0] == Convert.ToString(ddInstances.SelectedItem))
+                    if (SOSDataInfo[i, 0, 0] == OnForm(() => Convert.ToString(ddInstances.SelectedItem)))
                     {
                         if (SOSDataInfo[i, 0, 0] == "SOSHOME80" || SOSDataInfo[i, 0, 0] == "SOSSCHOOL80")
                         {
@@ -1179,7 +1201,7 @@ namespace invalidDBFixer
                         }
                         for (int j = 0; j < 4; j++)
                         {
-                            if (SOSDataInfo[i, j + 1, 0] == Convert.ToString(ddDataBases.SelectedItem))
+                            if (SOSDataInfo[i, j + 1, 0] == OnForm(() => Convert.ToString(ddDataBases.SelectedItem)))
                             {
                                 attach = DoAttach(SOSDataInfo[i, j + 1, 0], SOSDataInfo[i, j + 1, 1]);
                                 if (attach == false)
@@ -1195,15 +1217,15 @@ namespace invalidDBFixer
                     }
                 }
             }
-            else if ((labelOnline.Text != "" && labelOnline.Text != "ONLINE") || (labelUserD.Text != "MULTI_USER" && labelUserD.Text != ""))
+            else if (OnForm(() => (labelOnline.Text != "" && labelOnline.Text != "ONLINE") || (labelUserD.Text != "MULTI_USER" && labelUserD.Text != "")))
             {
                 for (int i = 0; i < ddInstances.Items.Count; i++)
                 {
-                    if (SOSDataInfo[i, 0, 0] == Convert.ToString(ddInstances.SelectedItem))
+                    if (SOSDataInfo[i, 0, 0] == OnForm(() => Convert.ToString(ddInstances.SelectedItem)))
                     {
                         for (int j = 0; j < 4; j++)
                         {
-                            if (SOSDataInfo[i, j + 1, 0] == Convert.ToString(ddDataBases.SelectedItem))
+                            if (SOSDataInfo[i, j + 1, 0] == OnForm(() => Convert.ToString(ddDataBases.SelectedItem)))
                             {
                                 dataBaseRecovery(SOSDataInfo[i, j + 1, 0], SOSDataInfo[i, j + 1, 1]);
                             }
@@ -1211,16 +1233,16 @@ namespace invalidDBFixer
                     }
                 }
             }
-            else if (labelUser.Text != "" )
+            else if (OnForm(() => labelUser.Text != ""))
             {
                 FixUserOnly();
             }
             else
             {
-                rtbOut.AppendText("No problem Found and " + ddInstances.SelectedItem + "\\" + ddDataBases.SelectedItem + " should be working!\r\n", Color.LimeGreen, 14);
+                rtbOut.AppendText("No problem Found and " + OnForm(() => ddInstances.SelectedItem + "\\" + ddDataBases.SelectedItem) + " should be working!\r\n", Color.LimeGreen, 14);
                 return "1";
             }
-            if (ddDataBases.SelectedItem != "No databases found")
+            if (OnForm(() => ddDataBases.SelectedItem != "No databases found"))
             {
                 return "2";
             }
@@ -1237,17 +1259,17 @@ namespace invalidDBFixer
             if (!checkBAll.Checked)
             {
                 SumOfFiles[0, 1] = SOSCheckerFixer();
-                ddInstances.SelectedIndex = rememberInstance;
-                getInstanceService();
-                getDatabases();
+                OnForm(() => ddInstances.SelectedIndex = rememberInstance);
+                OnForm(getInstanceService);
+                OnForm(getDatabases);
                 if (rememberDataBase != 100)
                 {
-                    ddDataBases.SelectedIndex = rememberDataBase;
+                    OnForm(() => ddDataBases.SelectedIndex = rememberDataBase);
                 }
-                getDataStatus();
+                OnForm(getDataStatus);
 
-                SumOfFiles[0, 0] = ddInstances.SelectedItem + "\\" + ddDataBases.SelectedItem;
-                if (labelComp.Text == "" && labelUserD.Text == "MULTI_USER" && labelUser.Text == "" && labelServices.Text == "Running" && labelOnline.Text == "ONLINE")
+                SumOfFiles[0, 0] = OnForm(() => ddInstances.SelectedItem + "\\" + ddDataBases.SelectedItem);
+                if (OnForm(() => labelComp.Text == "" && labelUserD.Text == "MULTI_USER" && labelUser.Text == "" && labelServices.Text == "Running" && labelOnline.Text == "ONLINE"))
                 {
                     SumOfFiles[0, 2] = "1";
                 }
@@ -1261,17 +1283,17 @@ namespace invalidDBFixer
             {
                 for (int i = 0; i < ddInstances.Items.Count; i++)
                 {
-                    ddInstances.SelectedIndex = i;
-                    getInstanceService();
-                    getDatabases();
-                    getDataStatus();
+                    OnForm(() => ddInstances.SelectedIndex = i);
+                    OnForm(getInstanceService);
+                    OnForm(getDatabases);
+                    OnForm(getDataStatus);
                     SumOfFiles[counter, 1] = SOSCheckerFixer();
-                    ddInstances.SelectedIndex = i;
-                    getInstanceService();
-                    getDatabases();
-                    getDataStatus();
-                    SumOfFiles[counter, 0] = ddInstances.SelectedItem + "\\" + ddDataBases.SelectedItem;
-                    if (labelComp.Text == "" && labelUserD.Text == "MULTI_USER" && labelUser.Text == "" && labelServices.Text == "Running" && labelOnline.Text == "ONLINE")
+                    OnForm(() => ddInstances.SelectedIndex = i);
+                    OnForm(getInstanceService);
+                    OnForm(getDatabases);
+                    OnForm(getDataStatus);
+                    SumOfFiles[counter, 0] = OnForm(() => ddInstances.SelectedItem + "\\" + ddDataBases.SelectedItem);
+                    if (OnForm(() => labelComp.Text == "" && labelUserD.Text == "MULTI_USER" && labelUser.Text == "" && labelServices.Text == "Running" && labelOnline.Text == "ONLINE"))
                     {
                         SumOfFiles[counter, 2] = "1";
                     }
@@ -1282,12 +1304,12 @@ namespace invalidDBFixer
                     counter++;
                     for (int j = 1; j < ddDataBases.Items.Count; j++)
                     {
-                        ddDataBases.SelectedIndex = j;
-                        getDataStatus();
+                        OnForm(() => ddDataBases.SelectedIndex = j);
+                        OnForm(getDataStatus);
                         SumOfFiles[counter, 1] = SOSCheckerFixer();
-                        getDataStatus();
-                        SumOfFiles[counter, 0] = ddInstances.SelectedItem + "\\" + ddDataBases.SelectedItem;
-                        if (labelComp.Text == "" && labelUserD.Text == "MULTI_USER" && labelUser.Text == "" && labelServices.Text == "Running" && labelOnline.Text == "ONLINE")
+                        OnForm(getDataStatus);
+                        SumOfFiles[counter, 0] = OnForm(() => ddInstances.SelectedItem + "\\" + ddDataBases.SelectedItem);
+                        if (OnForm(() => labelComp.Text == "" && labelUserD.Text == "MULTI_USER" && labelUser.Text == "" && labelServices.Text == "Running" && labelOnline.Text == "ONLINE"))
                         {
                             SumOfFiles[counter, 2] = "1";
                         }

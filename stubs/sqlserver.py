@@ -12,13 +12,15 @@ the state below and on the files on disk.
 MACHINE.json:
   "root": folder the machine is laid out in (wiped first when it holds a previous layout),
   "files": [paths under root], "readonly": [paths under root, made read-only],
+  "damaged": [paths of "files" written so that they match no database],
   "uninstall": {KEY: {"DisplayName": ..., "InstallLocation": folder under root}},
-  "instances": {NAME: {"sa": password, "service": "Running|Stopped|Paused",
+  "instances": {NAME: {"sa": password, "version": "MSSQL10_50" (its registry key is VERSION.NAME),
+      "service": "Running|Stopped|Paused",
       "startmode": "Automatic|Manual|Disabled", "master": false to leave DATA/master.mdf out,
       "logins": {LOGIN: {"password": ..., "enabled": true}},
       "databases": {DB: {"state": "ONLINE", "access": "MULTI_USER", "damaged": false,
                          "files": [paths under root], "users": {USER: {"login": LOGIN, "schema": owned schema}}}}}}
-Each instance's data root is ROOT/MSSQL10_50.NAME/MSSQL, with DATA/master.mdf and Template Data/master.mdf.
+Each instance's data root is ROOT/VERSION.NAME/MSSQL, with DATA/master.mdf and Template Data/master.mdf.
 """
 import json, os, re, shutil, socket, socketserver, struct, sys, threading
 from xml.sax.saxutils import escape, quoteattr
@@ -53,8 +55,12 @@ def disk(path):
     return found
 
 
+def sql_key(name):
+    return machine['instances'][name].get('version', 'MSSQL10_50') + '.' + name
+
+
 def data_root(name):
-    return os.path.join(machine['root'], 'MSSQL10_50.' + name, 'MSSQL')
+    return os.path.join(machine['root'], sql_key(name), 'MSSQL')
 
 
 # ---- laying out the machine ----
@@ -78,7 +84,7 @@ def lay_out():
     open(os.path.join(root, MARKER), 'w').close()
     files = list(machine.get('files', []))
     sql = 'SOFTWARE\\Wow6432Node\\Microsoft\\Microsoft SQL Server\\'
-    write_key(sql + 'Instance Names\\SQL', {name: 'MSSQL10_50.' + name for name in machine['instances']})
+    write_key(sql + 'Instance Names\\SQL', {name: sql_key(name) for name in machine['instances']})
     for name, inst in machine['instances'].items():
         inst.setdefault('service', 'Running')
         inst.setdefault('startmode', 'Automatic')
@@ -97,10 +103,10 @@ def lay_out():
             db.setdefault('damaged', False)
             db.setdefault('users', {})
             db['files'] = [os.path.join(root, f) for f in db.get('files', [])]
-        folder = write_key(sql + 'MSSQL10_50.' + name, {'': name})
+        folder = write_key(sql + sql_key(name), {'': name})
         # Mono lowers key names on open but lists folders as they are: the link gives the listing its case
-        os.symlink(os.path.basename(folder), os.path.join(os.path.dirname(folder), 'MSSQL10_50.' + name))
-        write_key(sql + 'MSSQL10_50.' + name + '\\Setup', {'SQLDataRoot': data_root(name)})
+        os.symlink(os.path.basename(folder), os.path.join(os.path.dirname(folder), sql_key(name)))
+        write_key(sql + sql_key(name) + '\\Setup', {'SQLDataRoot': data_root(name)})
     for key, app in machine.get('uninstall', {}).items():
         location = os.path.join(root, app['InstallLocation'], '')
         os.makedirs(location, exist_ok=True)
@@ -110,7 +116,8 @@ def lay_out():
         path = os.path.join(root, f)
         os.makedirs(os.path.dirname(path), exist_ok=True)
         with open(path, 'w') as out:
-            out.write('template' if 'Template Data' in f else os.path.basename(f))
+            out.write('template' if 'Template Data' in f else 'damaged' if f in machine.get('damaged', []) else
+                      os.path.basename(f))
     for f in machine.get('readonly', []):
         os.chmod(os.path.join(root, f), 0o444)
 
@@ -480,10 +487,15 @@ class Tds(socketserver.BaseRequestHandler):
         dbs = self.inst['databases']
         if find(dbs, name) or name.lower() in SYSTEM_DBS:
             raise SqlError(1801, "Database '%s' already exists. Choose a different database name." % name)
+        new_log = new_log and not os.path.isfile(disk(files[1]))  # a log that is there is used, not rebuilt
         for path in files[:1] if new_log else files:
             if not os.path.isfile(disk(path)):
                 raise SqlError(5120, 'Unable to open the physical file "%s". Operating system error 2: "2(The system '
                                      'cannot find the file specified.)".' % path)
+            with open(disk(path)) as f:
+                if f.read() != os.path.basename(disk(path)):
+                    raise SqlError(5173, 'One or more files do not match the primary file of the database. If you are '
+                                         'attempting to attach a database, retry the operation with the correct files.')
         if new_log:
             with open(disk(files[1]), 'w') as log:
                 log.write(os.path.basename(disk(files[1])))

@@ -104,7 +104,7 @@ namespace invalidDBFixer.Tests
         [Fact]
         public void FixAllHandlesEveryInstanceAndDatabase()
         {
-            using (Machine m = Start("'SQLEXPRESS': {'sa': 'x'}, " + Home80("'service': 'Stopped', 'startmode': 'Disabled', ") + ", " + Home309))
+            using (Machine m = Start("'SQLEXPRESS': {'sa': 'x', 'version': 'MSSQL12'}, " + Home80("'service': 'Stopped', 'startmode': 'Disabled', ") + ", " + Home309))
             {
                 m.Fix(true);
                 Assert.Contains("SQLEXPRESS isn't support with this tool", m.Report);
@@ -168,6 +168,21 @@ namespace invalidDBFixer.Tests
                 Assert.Equal("MULTI_USER", m.Text("labelUserD"));
                 Assert.Equal("", m.Text("labelUser"));
                 Assert.EndsWith("SOSHOME80\\SOSHOME2013 Status: Was Fixed!\r\n", m.Report);
+            }
+        }
+
+        [Fact]
+        public void ASchoolEditionDatabaseWithABadLogIsRecoveredWithANewLog()
+        {
+            const string Folder = "School 2014/School Edition Data/";
+            using (Machine m = new Machine("{'files': ['" + Folder + "SOSSCHOOL2014.mdf', '" + Folder + "SOSSCHOOL2014_log.ldf'], " +
+                "'damaged': ['" + Folder + "SOSSCHOOL2014_log.ldf'], 'uninstall': {'SOSSCHOOL2014': {'DisplayName': " +
+                "'Switched-On Schoolhouse® 2014 - School Edition Database', 'InstallLocation': '" + Folder + "'}}, " +
+                "'instances': {'SOSSCHOOL80': {'sa': '<SA_PASSWORD_3>'}}}"))
+            {
+                m.Fix(false);
+                Assert.Contains("Recovery Worked", m.Report);
+                Assert.EndsWith("SOSSCHOOL80\\SOSSCHOOL2014 Status: Was Fixed!\r\n", m.Report);
             }
         }
 

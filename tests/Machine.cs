@@ -25,6 +25,8 @@ namespace invalidDBFixer.Tests
         static Machine()
         {
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Work, "registry"));
+            // as under a debugger on Windows: a control touched from any thread but the window's throws
+            Control.CheckForIllegalCrossThreadCalls = true;
         }
 
         // description: the stand-in's JSON with ' for ", without "root"
