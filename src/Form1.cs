@@ -1055,7 +1055,7 @@ namespace invalidDBFixer
                 {
                     if (SKeyName.StartsWith("MSSQL") && SKeyName.Contains("."))
                     {
-                        RegistryKey SKey = rootKey.OpenSubKey(SKeyName ?? "");
+                        RegistryKey SKey = rootKey.OpenSubKey(SKeyName);
                         try
                         {
                             string instance = SKey.GetValue("").ToString();
@@ -1064,11 +1064,11 @@ namespace invalidDBFixer
                                 Path = SKey.OpenSubKey(@"Setup").GetValue("SQLDataRoot").ToString();
                             }
                         }
-                        catch (Exception ksoll)
+                        catch (Exception e)
                         {
-                            if (!ksoll.Message.Contains("Object reference not set to an instance of an object"))
+                            if (!e.Message.Contains("Object reference not set to an instance of an object"))
                             {
-                                rtbOut.AppendText(ksoll + "\r\n", Color.Red, 12);
+                                rtbOut.AppendText(e + "\r\n", Color.Red, 12);
                             }
                         }
                         finally
