@@ -781,7 +781,7 @@ namespace invalidDBFixer
         }
         private bool SQLStart()
         {
-            Boolean SQLregistry = true;
+            Boolean stateChanged = true;
             ServiceController service = new ServiceController("mssql$" + SQLInstance);
 
             //Test to changing a service option, put in try in case we fail to get rights
@@ -810,8 +810,8 @@ namespace invalidDBFixer
                 }
                 catch (Exception Sqlmissing)
                 {
-                    rtbOut.AppendText(Sqlmissing.Message.ToString() + "\r\n", Color.Red, 12);
-                    SQLregistry = false;
+                    rtbOut.AppendText(Sqlmissing.Message + "\r\n", Color.Red, 12);
+                    stateChanged = false;
                 }
             }
             else if (OnForm(() => labelServices.Text == "Paused"))
@@ -833,8 +833,8 @@ namespace invalidDBFixer
                 }
                 catch (Exception Sqlmissing)
                 {
-                    rtbOut.AppendText(Sqlmissing.Message.ToString() + "\r\n", Color.Red, 12);
-                    SQLregistry = false;
+                    rtbOut.AppendText(Sqlmissing.Message + "\r\n", Color.Red, 12);
+                    stateChanged = false;
                 }
             }
             else if (OnForm(() => labelServices.Text == "Running"))
@@ -849,11 +849,11 @@ namespace invalidDBFixer
                 }
                 catch (Exception Sqlmissing)
                 {
-                    rtbOut.AppendText(Sqlmissing.Message.ToString() + "\r\n", Color.Red, 12);
-                    SQLregistry = false;
+                    rtbOut.AppendText(Sqlmissing.Message + "\r\n", Color.Red, 12);
+                    stateChanged = false;
                 }
             }
-            if (SQLregistry == true)
+            if (stateChanged == true)
             {
                 rtbOut.AppendText("SQL service changed state!\r\n", Color.LimeGreen, 12);
                 return true;
