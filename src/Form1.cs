@@ -683,14 +683,12 @@ namespace invalidDBFixer
         //decompress files
         private bool DeCompress(DirectoryInfo path)
         {
-            bool problem;
+            bool normalized;
             try
             {
-                FileInfo fi = new FileInfo(path.ToString());
-
                 using (ManagementObject obDir = new ManagementObject("Win32_Directory.Name=\"" + path.FullName.Replace(@"\", @"\\") + "\""))
                 {
-                    ManagementBaseObject outParams = obDir.InvokeMethod("Uncompress", null, null);
+                    obDir.InvokeMethod("Uncompress", null, null);
                 }
                 var files = path.GetFiles();
                 foreach (var f in files)
@@ -702,14 +700,14 @@ namespace invalidDBFixer
                 {
                     DeCompress(d);
                 }
-                problem = true;
+                normalized = true;
             }
             catch (Exception e)
             {
                 rtbOut.AppendText("Normalizing didn't work! error: " + e + "\r\n", Color.Red, 12);
-                problem = false;
+                normalized = false;
             }
-            return problem;
+            return normalized;
         }
 
         private void callImCompressed()
