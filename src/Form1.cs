@@ -378,8 +378,7 @@ namespace invalidDBFixer
             {
                 if (SQLInstance != "No SQL instances found")
                 {
-                    string ServiceName;
-                    ServiceName = "mssql$" + SQLInstance;
+                    string ServiceName = "mssql$" + SQLInstance;
                     ServiceController service = new ServiceController(ServiceName);
                     labelServices.Text = Convert.ToString(service.Status);
                     if (labelServices.Text == "Running")
@@ -823,8 +822,7 @@ namespace invalidDBFixer
                     service.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
                     Int32 t2 = Environment.TickCount;
                     Int32 span = t2 - t1;
-                    TimeSpan des_timeout;
-                    des_timeout = TimeSpan.FromMilliseconds(40000 - span);
+                    TimeSpan des_timeout = TimeSpan.FromMilliseconds(40000 - span);
                     service.Start();
                     service.WaitForStatus(ServiceControllerStatus.Running, des_timeout);
                     OnForm(() => labelServices.Text = "Running");
